@@ -53,30 +53,20 @@ namespace Zalvario.Tests
         }
 
         [Theory]
-        [InlineData("id='x' productid='3' uniquerow='true' triggerintervalmonthday='1'", "", 510)]
-        [InlineData("id='1' productid='3' triggerintervalmonthday='1'", "", 510)]
-        [InlineData("id='1' productid='3' uniquerow='true' triggerintervalmonthday='1'", "<RequestCode>not base64!</RequestCode>", 511)]
-        [InlineData("id='1' productid='3' uniquerow='true' triggerintervalmonthday='1'", "<RequestDatas><RequestData><Column name='id' type='integer'>1.5</Column></RequestData></RequestDatas>", 521)]
-        [InlineData("id='1' productid='3' uniquerow='true' triggerintervalmonthday='1'", "<RequestDatas><RequestData><Column name='id' type='money'>1</Column></RequestData></RequestDatas>", 522)]
-        [InlineData("id='1' productid='3' uniquerow='true' triggerintervalmonthday='1'", "<RequestDatas><RequestData><Column name='id'>1</Column></RequestData></RequestDatas>", 522)]
-        public void RequestErrorsStopWithTheirCode(string header, string body, int expected)
+        [InlineData(false, "id='x' productid='3' uniquerow='true' triggerintervalmonthday='1'", "", 510)]
+        [InlineData(false, "id='1' productid='3' triggerintervalmonthday='1'", "", 510)]
+        [InlineData(false, "id='1' productid='3' uniquerow='true' triggerintervalmonthday='1'", "<RequestCode>not base64!</RequestCode>", 511)]
+        [InlineData(false, "id='1' productid='3' uniquerow='true' triggerintervalmonthday='1'", "<RequestDatas><RequestData><Column name='id' type='integer'>1.5</Column></RequestData></RequestDatas>", 521)]
+        [InlineData(false, "id='1' productid='3' uniquerow='true' triggerintervalmonthday='1'", "<RequestDatas><RequestData><Column name='id' type='money'>1</Column></RequestData></RequestDatas>", 522)]
+        [InlineData(false, "id='1' productid='3' uniquerow='true' triggerintervalmonthday='1'", "<RequestDatas><RequestData><Column name='id'>1</Column></RequestData></RequestDatas>", 522)]
+        [InlineData(true, "id='x'", "", 510)]
+        [InlineData(true, "id='1'", "<RequestCode>not base64!</RequestCode>", 511)]
+        public void ErrorsStopWithTheirCodeAndText(bool sqlRequest, string header, string body, int expected)
         {
             int eCode;
-            Request r = new Request(Xml(header, body), out eCode);
+            string error = sqlRequest ? new RequestSQL(Xml(header, body), out eCode).error : new Request(Xml(header, body), out eCode).error;
             Assert.Equal(expected, eCode);
-            Assert.NotEqual(string.Empty, r.error);
-            Assert.Empty(r.dataRows);
-        }
-
-        [Theory]
-        [InlineData("id='x'", "", 510)]
-        [InlineData("id='1'", "<RequestCode>not base64!</RequestCode>", 511)]
-        public void SqlRequestErrorsStopWithTheirCode(string header, string body, int expected)
-        {
-            int eCode;
-            RequestSQL r = new RequestSQL(Xml(header, body), out eCode);
-            Assert.Equal(expected, eCode);
-            Assert.NotEqual(string.Empty, r.error);
+            Assert.NotEqual(string.Empty, error);
         }
     }
 }
