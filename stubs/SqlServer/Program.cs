@@ -136,7 +136,7 @@ namespace SqlServerStandIn
                     database, user, LoginField(m, 44, true)));
                 pg.Open();
             }
-            catch (OdbcException)
+            catch (Exception)
             {
                 pg = null;
                 WriteError(w, 18456, 14, "Login failed for user '" + user + "'.");
