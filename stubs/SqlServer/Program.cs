@@ -207,8 +207,7 @@ namespace SqlServerStandIn
                 Type t = r.GetFieldType(i);
                 switch (Type.GetTypeCode(t))
                 {
-                    case TypeCode.Byte: types[i] = 0x26; lengths[i] = 1; break; // INTN
-                    case TypeCode.Int16: types[i] = 0x26; lengths[i] = 2; break;
+                    case TypeCode.Int16: types[i] = 0x26; lengths[i] = 2; break; // INTN
                     case TypeCode.Int32: types[i] = 0x26; lengths[i] = 4; break;
                     case TypeCode.Int64: types[i] = 0x26; lengths[i] = 8; break;
                     case TypeCode.Boolean: types[i] = 0x68; lengths[i] = 1; break; // BITN
