@@ -174,6 +174,8 @@ namespace Zalvario
 		internal Boolean GetGPConnection(string dbName, string dsnName, string userName, string password)
 		{
 			// reset
+			if (odbcConn != null)
+				odbcConn.Dispose();
 			odbcConn = null;
 			gpConnObject = null;
 
@@ -182,6 +184,9 @@ namespace Zalvario
 			if (!String.IsNullOrEmpty(dbName))
 			{
 				odbcConn = new OdbcConnection("DATABASE=" + dbName);
+
+				if (gpConnType == null)
+					return false;
 
 				gpConnType.InvokeMember("Startup", BindingFlags.InvokeMethod, null, null, null, ZalvoVik.ZalvoVikoducts.appCulture);
 
@@ -237,7 +242,8 @@ namespace Zalvario
 				gpConnObject = null;
 			}
 
-			gpConnType.InvokeMember("Shutdown", BindingFlags.InvokeMethod, null, null, null, ZalvoVik.ZalvoVikoducts.appCulture);
+			if (gpConnType != null)
+				gpConnType.InvokeMember("Shutdown", BindingFlags.InvokeMethod, null, null, null, ZalvoVik.ZalvoVikoducts.appCulture);
 		}
 
 		internal Boolean SetCredentials(string systemDBName, string currentDBName, string dsnName, string userName, string password)
@@ -378,12 +384,13 @@ namespace Zalvario
 				tableName),
 			                                          odbcConn);
 			odbcCommand.Parameters.AddWithValue("@attachmentID", attachmentID.ToUpper(ZalvoVik.ZalvoVikoducts.appCulture));
+			OdbcDataReader reader = null;
 
 			try
 			{
 				Trace.WriteLineIf(ZalvoVik.ZalvoVikoducts.TraceLevelSwitch.TraceInfo, String.Format(ZalvoVik.ZalvoVikoducts.appCulture, "ODBC Command: {0}", odbcCommand.CommandText));
 
-				OdbcDataReader reader = odbcCommand.ExecuteReader();
+				reader = odbcCommand.ExecuteReader();
 
 				if (reader != null && reader.HasRows)
 				{
@@ -418,6 +425,12 @@ namespace Zalvario
 			{
 				String msg = "FileRetrieve: " + e.Message;
 				Trace.WriteLineIf(ZalvoVik.ZalvoVikoducts.TraceLevelSwitch.TraceError, ">>>ERROR<<< " + msg);
+			}
+			finally
+			{
+				if (reader != null)
+					reader.Dispose();
+				odbcCommand.Dispose();
 			}
 
 			return false;
@@ -520,7 +533,7 @@ namespace Zalvario
 			using (OdbcCommand odbcCommand = new OdbcCommand(String.Format(ZalvoVik.ZalvoVikoducts.appCulture, "DELETE FROM {0} WHERE Attachment_ID=?",
 			                                                               tableName), odbcConn))
 			{
-				odbcCommand.Parameters.AddWithValue("@attachmentID", attachmentID);
+				odbcCommand.Parameters.AddWithValue("@attachmentID", attachmentID.ToUpper(ZalvoVik.ZalvoVikoducts.appCulture));
 
 				try
 				{
@@ -626,6 +639,7 @@ namespace Zalvario
 					GraphicsObject.DrawImage(bmpStream, new Rectangle(0, 0, bmpStream.Width,
 					                                                  bmpStream.Height));
 
+					bmpStream.Dispose();
 					bmpStream = bitmap;
 				}
 			}

@@ -1,6 +1,7 @@
 #define CODE_ANALYSIS
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Xml;
@@ -110,6 +111,7 @@ namespace ZalvoVik
                     {
                         eCode = (int)errorCode.requestdata_missingdata;
                         error = "RequestData not found.";
+                        return; // stop
                     }
                     // Columns
                     RequestData rqData = new RequestData();
@@ -166,7 +168,7 @@ namespace ZalvoVik
                                     break;
                                 case "float":
                                     float floatTmp = 0;
-                                    if (!float.TryParse(colNode.InnerText, out floatTmp))
+                                    if (!float.TryParse(colNode.InnerText, NumberStyles.Float | NumberStyles.AllowThousands, ZalvoVikoducts.appCulture, out floatTmp))
                                     {
                                         eCode = (int)errorCode.requestdata_parametererror;
                                         error = "Cannot convert to float for " + colNode.Attributes["name"].Value + ": " + colNode.InnerText;
@@ -177,7 +179,7 @@ namespace ZalvoVik
                                     break;
                                 case "datetime":
                                     DateTime dateTemp = new DateTime(1900, 1, 1, 0, 0, 0);
-                                    if (!DateTime.TryParse(colNode.InnerText, out dateTemp))
+                                    if (!DateTime.TryParse(colNode.InnerText, ZalvoVikoducts.appCulture, DateTimeStyles.None, out dateTemp))
                                     {
                                         eCode = (int)errorCode.requestdata_parametererror;
                                         error = "Cannot convert to datetime for " + colNode.Attributes["name"].Value + ": " + colNode.InnerText;

@@ -33,6 +33,22 @@ namespace Zalvario.Tests
             GPConnNet gp = new GPConnNet();
             Assert.StartsWith("GPConnNet, Version=18.0.0.0", gp.GetGPConnNetAssemblyName());
             gp.Dispose();
+
+            // GP not installed: no connection library to sign in with or to shut down
+            const string gpKey = @"SOFTWARE\Microsoft\Business Solutions\Great Plains\v18";
+            Registry.LocalMachine.DeleteSubKey(gpKey);
+            try
+            {
+                using (GPConnNet missing = new GPConnNet())
+                {
+                    Assert.Equal(string.Empty, missing.GetGPConnNetAssemblyName());
+                    Assert.False(missing.GetGPConnection(db, dsn, user, "zalvo"));
+                }
+            }
+            finally
+            {
+                Registry.LocalMachine.CreateSubKey(gpKey).Close();
+            }
         }
 
         [Fact]

@@ -1,5 +1,7 @@
 using System;
+using System.Globalization;
 using System.Text;
+using System.Threading;
 using System.Xml;
 using Xunit;
 using ZalvoVik;
@@ -41,6 +43,25 @@ namespace Zalvario.Tests
                 r.dataRows[0].column.ConvertAll(c => c.name + " " + c.type + " " + c.value + " " + c.primaryKey + " " + c.required));
             Assert.Equal(new[] { "level short -7", "balance float 1.5", "since datetime 2024-03-05T14:30:00" },
                 r.dataRows[1].column.ConvertAll(c => c.name + " " + c.type + " " + c.value));
+        }
+
+        [Fact]
+        public void ReadsFloatsAndDatesInTheAppCultureWhateverTheThreadCulture()
+        {
+            CultureInfo threadCulture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("fr-FR");
+            try
+            {
+                int eCode;
+                Request r = new Request(Xml("id='1' productid='3' uniquerow='true' triggerintervalmonthday='1'", "<RequestDatas><RequestData>"
+                    + "<Column name='balance' type='float'>1.50</Column><Column name='since' type='datetime'>03/05/2024 14:30</Column></RequestData></RequestDatas>"), out eCode);
+                Assert.Equal(0, eCode);
+                Assert.Equal(new[] { "1.5", "2024-03-05T14:30:00" }, r.dataRows[0].column.ConvertAll(c => c.value));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = threadCulture;
+            }
         }
 
         [Fact]
