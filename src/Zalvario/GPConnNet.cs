@@ -75,7 +75,7 @@ namespace Zalvario
 				gpConnType = null;
 			else
 			{
-				if (!LoadAssembly(String.Format(ZalvoVik.ZalvoVikoducts.appCulture, "GPConnNet, Version={0}.0.0.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35",
+				if (!LoadAssembly(String.Format(ZalvoVik.ZalvoVikSettings.appCulture, "GPConnNet, Version={0}.0.0.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35",
 				                                maxVersion), gpConnNetCommon, @"Microsoft.Dexterity.GPConnection", out gpConnType))
 				{
 					gpConnType = null;
@@ -93,7 +93,7 @@ namespace Zalvario
 			foreach (String s in windowsUpdateKeys)
 			{
 				// see if it is a version
-				if (s.StartsWith("v", ZalvoVik.ZalvoVikoducts.appStringComparisonIgnoreCase))
+				if (s.StartsWith("v", ZalvoVik.ZalvoVikSettings.appStringComparisonIgnoreCase))
 				{
 					String stripped = s.Substring(1, 2);
 					int strippedint = 0;
@@ -109,7 +109,7 @@ namespace Zalvario
 		{
 			// GPConnNet, Version=13.0.0.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35
 
-			if (!LoadAssembly(String.Format(ZalvoVik.ZalvoVikoducts.appCulture, "GPConnNet, Version={0}.0.0.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35",
+			if (!LoadAssembly(String.Format(ZalvoVik.ZalvoVikSettings.appCulture, "GPConnNet, Version={0}.0.0.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35",
 			                                version), gpConnNetCommon, @"Microsoft.Dexterity.GPConnection", out gpConnType))
 			{
 				gpConnType = null;
@@ -138,7 +138,7 @@ namespace Zalvario
 				catch (Exception e)
 				{
 					string msg = "LoadAssembly: " + e.Message;
-					Trace.WriteLineIf(ZalvoVik.ZalvoVikoducts.TraceLevelSwitch.TraceError, ">>>ERROR<<< " + msg);
+					Trace.WriteLineIf(ZalvoVik.ZalvoVikSettings.TraceLevelSwitch.TraceError, ">>>ERROR<<< " + msg);
 				}
 			}
 
@@ -151,11 +151,11 @@ namespace Zalvario
 				catch (Exception e)
 				{
 					string msg = "LoadAssembly: " + e.Message;
-					Trace.WriteLineIf(ZalvoVik.ZalvoVikoducts.TraceLevelSwitch.TraceError, ">>>ERROR<<< " + msg);
+					Trace.WriteLineIf(ZalvoVik.ZalvoVikSettings.TraceLevelSwitch.TraceError, ">>>ERROR<<< " + msg);
 					return false;
 				}
 			}
-			Trace.WriteLineIf(ZalvoVik.ZalvoVikoducts.TraceLevelSwitch.TraceInfo, "Dynamically Loaded Assembly: " + assem.FullName);
+			Trace.WriteLineIf(ZalvoVik.ZalvoVikSettings.TraceLevelSwitch.TraceInfo, "Dynamically Loaded Assembly: " + assem.FullName);
 
 			try
 			{
@@ -165,7 +165,7 @@ namespace Zalvario
 			catch (Exception e)
 			{
 				string msg = "LoadAssembly: " + e.Message;
-				Trace.WriteLineIf(ZalvoVik.ZalvoVikoducts.TraceLevelSwitch.TraceError, ">>>ERROR<<< " + msg);
+				Trace.WriteLineIf(ZalvoVik.ZalvoVikSettings.TraceLevelSwitch.TraceError, ">>>ERROR<<< " + msg);
 			}
 			return false;
 		}
@@ -188,7 +188,7 @@ namespace Zalvario
 				if (gpConnType == null)
 					return false;
 
-				gpConnType.InvokeMember("Startup", BindingFlags.InvokeMethod, null, null, null, ZalvoVik.ZalvoVikoducts.appCulture);
+				gpConnType.InvokeMember("Startup", BindingFlags.InvokeMethod, null, null, null, ZalvoVik.ZalvoVikSettings.appCulture);
 
 				gpConnObject = Activator.CreateInstance(gpConnType);
 
@@ -197,12 +197,12 @@ namespace Zalvario
                    {
                        "Zalvario",
                        "<GPCONN_REGISTRATION_KEY>"
-                   }, ZalvoVik.ZalvoVikoducts.appCulture);
+                   }, ZalvoVik.ZalvoVikSettings.appCulture);
 
 				// test connection
 				try
 				{
-					gpConnType.InvokeMember("Connect", BindingFlags.InvokeMethod, null, gpConnObject, new object[] { odbcConn, dsnName, userName, password }, ZalvoVik.ZalvoVikoducts.appCulture);
+					gpConnType.InvokeMember("Connect", BindingFlags.InvokeMethod, null, gpConnObject, new object[] { odbcConn, dsnName, userName, password }, ZalvoVik.ZalvoVikSettings.appCulture);
 
 					// if it returns 1 it logged in
 					int loginCode = (int)gpConnType.GetProperty("ReturnCode").GetValue(gpConnObject, null);
@@ -222,14 +222,14 @@ namespace Zalvario
 					}
 					else
 					{
-						Trace.WriteLineIf(ZalvoVik.ZalvoVikoducts.TraceLevelSwitch.TraceError, ">>> ERROR <<< GPConn object returncode: " + loginCode.ToString());
+						Trace.WriteLineIf(ZalvoVik.ZalvoVikSettings.TraceLevelSwitch.TraceError, ">>> ERROR <<< GPConn object returncode: " + loginCode.ToString());
 					}
 				}
 				catch (Exception e)
 				{
 					gpConnObject = null;
 					string msg = "GetGPConnection: " + e.Message;
-					Trace.WriteLineIf(ZalvoVik.ZalvoVikoducts.TraceLevelSwitch.TraceError, ">>>ERROR<<< " + msg);
+					Trace.WriteLineIf(ZalvoVik.ZalvoVikSettings.TraceLevelSwitch.TraceError, ">>>ERROR<<< " + msg);
 				}
 			}
 			return connectionEstablished;
@@ -243,12 +243,12 @@ namespace Zalvario
 			}
 
 			if (gpConnType != null)
-				gpConnType.InvokeMember("Shutdown", BindingFlags.InvokeMethod, null, null, null, ZalvoVik.ZalvoVikoducts.appCulture);
+				gpConnType.InvokeMember("Shutdown", BindingFlags.InvokeMethod, null, null, null, ZalvoVik.ZalvoVikSettings.appCulture);
 		}
 
 		internal Boolean SetCredentials(string systemDBName, string currentDBName, string dsnName, string userName, string password)
 		{
-			Trace.WriteLineIf(ZalvoVik.ZalvoVikoducts.TraceLevelSwitch.TraceInfo, String.Format(ZalvoVik.ZalvoVikoducts.appCulture, "SetCredentials: {0}, {1}, {2}, {3}, {4}", systemDBName, currentDBName,
+			Trace.WriteLineIf(ZalvoVik.ZalvoVikSettings.TraceLevelSwitch.TraceInfo, String.Format(ZalvoVik.ZalvoVikSettings.appCulture, "SetCredentials: {0}, {1}, {2}, {3}, {4}", systemDBName, currentDBName,
 			                                                                                       dsnName, userName, showPassword ? password : "password****"));
 
 			// update for retry later
@@ -285,7 +285,7 @@ namespace Zalvario
 				catch (Exception e)
 				{
 					string msg = "ChangeDB: " + e.Message;
-					Trace.WriteLineIf(ZalvoVik.ZalvoVikoducts.TraceLevelSwitch.TraceError, ">>>ERROR<<< " + msg);
+					Trace.WriteLineIf(ZalvoVik.ZalvoVikSettings.TraceLevelSwitch.TraceError, ">>>ERROR<<< " + msg);
 				}
 			}
 
@@ -298,7 +298,7 @@ namespace Zalvario
 			if (odbcConn != null && !string.IsNullOrEmpty(odbcConn.ConnectionString))
 			{
 				String connString = odbcConn.ConnectionString;
-				Trace.WriteLineIf(ZalvoVik.ZalvoVikoducts.TraceLevelSwitch.TraceInfo, "ODBC Connection: " + connString);
+				Trace.WriteLineIf(ZalvoVik.ZalvoVikSettings.TraceLevelSwitch.TraceInfo, "ODBC Connection: " + connString);
 
 				String patternDsn = @"Dsn=(\w+)\;";
 
@@ -306,21 +306,21 @@ namespace Zalvario
 				Match m = regex.Match(connString);
 
 				String dsn = m.Groups[1].ToString();
-				Trace.WriteLineIf(ZalvoVik.ZalvoVikoducts.TraceLevelSwitch.TraceInfo, "Dsn: " + dsn);
+				Trace.WriteLineIf(ZalvoVik.ZalvoVikSettings.TraceLevelSwitch.TraceInfo, "Dsn: " + dsn);
 
 				String patternDB = @"database=(\w+)\;";
 				regex = new Regex(patternDB);
 				m = regex.Match(connString);
 
 				String db = m.Groups[1].ToString();
-				Trace.WriteLineIf(ZalvoVik.ZalvoVikoducts.TraceLevelSwitch.TraceInfo, "DB: " + db);
+				Trace.WriteLineIf(ZalvoVik.ZalvoVikSettings.TraceLevelSwitch.TraceInfo, "DB: " + db);
 
 				String patternUser = @"UID=(\w+)\;";
 				regex = new Regex(patternUser);
 				m = regex.Match(connString);
 
 				String user = m.Groups[1].ToString();
-				Trace.WriteLineIf(ZalvoVik.ZalvoVikoducts.TraceLevelSwitch.TraceInfo, "User: " + user);
+				Trace.WriteLineIf(ZalvoVik.ZalvoVikSettings.TraceLevelSwitch.TraceInfo, "User: " + user);
 
 				if (cGPConnObj.dsnName != dsn || cGPConnObj.dbName != db || cGPConnObj.userName != user)
 				{
@@ -337,8 +337,8 @@ namespace Zalvario
 		SuppressMessage("Microsoft.Security", "CA2100:Review SQL queries for security vulnerabilities")]
 		internal Boolean RunCommand(String command, out String errorMessage, out DataSet data)
 		{
-			Trace.WriteLineIf(ZalvoVik.ZalvoVikoducts.TraceLevelSwitch.TraceInfo, "RunCommand: " + command);
-			Trace.WriteLineIf(ZalvoVik.ZalvoVikoducts.TraceLevelSwitch.TraceInfo, ZalvoVik.ZalvoVikoducts.dash);
+			Trace.WriteLineIf(ZalvoVik.ZalvoVikSettings.TraceLevelSwitch.TraceInfo, "RunCommand: " + command);
+			Trace.WriteLineIf(ZalvoVik.ZalvoVikSettings.TraceLevelSwitch.TraceInfo, ZalvoVik.ZalvoVikSettings.dash);
 
 			errorMessage = String.Empty;
 
@@ -356,7 +356,7 @@ namespace Zalvario
 			catch (Exception e)
 			{
 				errorMessage = "RunCommand: " + e.Message;
-				Trace.WriteLineIf(ZalvoVik.ZalvoVikoducts.TraceLevelSwitch.TraceError, ">>>ERROR<<< " + errorMessage);
+				Trace.WriteLineIf(ZalvoVik.ZalvoVikSettings.TraceLevelSwitch.TraceError, ">>>ERROR<<< " + errorMessage);
 			}
 			finally
 			{
@@ -371,24 +371,24 @@ namespace Zalvario
 		SuppressMessage("Microsoft.Security", "CA2100:Review SQL queries for security vulnerabilities")]
 		internal Boolean FileRetrieve(String tableName, String attachmentID, ref byte[] iBytes, out DateTime modifiedDate, out string fileName)
 		{
-			Trace.WriteLineIf(ZalvoVik.ZalvoVikoducts.TraceLevelSwitch.TraceInfo, String.Format(ZalvoVik.ZalvoVikoducts.appCulture, "FileRetrieve: {0}, {1}",
+			Trace.WriteLineIf(ZalvoVik.ZalvoVikSettings.TraceLevelSwitch.TraceInfo, String.Format(ZalvoVik.ZalvoVikSettings.appCulture, "FileRetrieve: {0}, {1}",
 			                                                                                       tableName, attachmentID));
-			Trace.WriteLineIf(ZalvoVik.ZalvoVikoducts.TraceLevelSwitch.TraceInfo, ZalvoVik.ZalvoVikoducts.dash);
+			Trace.WriteLineIf(ZalvoVik.ZalvoVikSettings.TraceLevelSwitch.TraceInfo, ZalvoVik.ZalvoVikSettings.dash);
 
 			iBytes = new byte[0];
 			fileName = string.Empty;
 			modifiedDate = DateTime.MinValue;
 
 			OdbcCommand odbcCommand = new OdbcCommand(String.Format(
-				ZalvoVik.ZalvoVikoducts.appCulture, "SELECT  BinaryBlob, fileName, MODIFDT FROM {0} WHERE Attachment_ID=?",
+				ZalvoVik.ZalvoVikSettings.appCulture, "SELECT  BinaryBlob, fileName, MODIFDT FROM {0} WHERE Attachment_ID=?",
 				tableName),
 			                                          odbcConn);
-			odbcCommand.Parameters.AddWithValue("@attachmentID", attachmentID.ToUpper(ZalvoVik.ZalvoVikoducts.appCulture));
+			odbcCommand.Parameters.AddWithValue("@attachmentID", attachmentID.ToUpper(ZalvoVik.ZalvoVikSettings.appCulture));
 			OdbcDataReader reader = null;
 
 			try
 			{
-				Trace.WriteLineIf(ZalvoVik.ZalvoVikoducts.TraceLevelSwitch.TraceInfo, String.Format(ZalvoVik.ZalvoVikoducts.appCulture, "ODBC Command: {0}", odbcCommand.CommandText));
+				Trace.WriteLineIf(ZalvoVik.ZalvoVikSettings.TraceLevelSwitch.TraceInfo, String.Format(ZalvoVik.ZalvoVikSettings.appCulture, "ODBC Command: {0}", odbcCommand.CommandText));
 
 				reader = odbcCommand.ExecuteReader();
 
@@ -400,31 +400,31 @@ namespace Zalvario
 
 					if (reader.Read())
 					{
-						Trace.WriteLineIf(ZalvoVik.ZalvoVikoducts.TraceLevelSwitch.TraceError, ">>>ERROR<<< FileRetrieve() returned more than one file record.");
+						Trace.WriteLineIf(ZalvoVik.ZalvoVikSettings.TraceLevelSwitch.TraceError, ">>>ERROR<<< FileRetrieve() returned more than one file record.");
 						return false;
 					}
 
 					if (numRecords >= 3)
 					{
 						iBytes = (byte[])vals[0];
-                            Trace.WriteLineIf(ZalvoVik.ZalvoVikoducts.TraceLevelSwitch.TraceVerbose, String.Format(ZalvoVik.ZalvoVikoducts.appCulture, "BinaryBlob: {0}", Convert.ToBase64String(iBytes)));
+                            Trace.WriteLineIf(ZalvoVik.ZalvoVikSettings.TraceLevelSwitch.TraceVerbose, String.Format(ZalvoVik.ZalvoVikSettings.appCulture, "BinaryBlob: {0}", Convert.ToBase64String(iBytes)));
                             
 						fileName = ((String)vals[1]).Trim();
-						Trace.WriteLineIf(ZalvoVik.ZalvoVikoducts.TraceLevelSwitch.TraceInfo, String.Format(ZalvoVik.ZalvoVikoducts.appCulture, "FileName: {0}", fileName));
+						Trace.WriteLineIf(ZalvoVik.ZalvoVikSettings.TraceLevelSwitch.TraceInfo, String.Format(ZalvoVik.ZalvoVikSettings.appCulture, "FileName: {0}", fileName));
 
 						modifiedDate = ((DateTime)vals[2]).Date;
-						Trace.WriteLineIf(ZalvoVik.ZalvoVikoducts.TraceLevelSwitch.TraceInfo, String.Format(ZalvoVik.ZalvoVikoducts.appCulture, "ModifiedDate: {0}", modifiedDate.ToShortDateString()));
+						Trace.WriteLineIf(ZalvoVik.ZalvoVikSettings.TraceLevelSwitch.TraceInfo, String.Format(ZalvoVik.ZalvoVikSettings.appCulture, "ModifiedDate: {0}", modifiedDate.ToShortDateString()));
 
 						return true;
 					}
 				}
 				else
-					Trace.WriteLineIf(ZalvoVik.ZalvoVikoducts.TraceLevelSwitch.TraceError, ">>>ERROR<<< Returned value equals null");
+					Trace.WriteLineIf(ZalvoVik.ZalvoVikSettings.TraceLevelSwitch.TraceError, ">>>ERROR<<< Returned value equals null");
 			}
 			catch (Exception e)
 			{
 				String msg = "FileRetrieve: " + e.Message;
-				Trace.WriteLineIf(ZalvoVik.ZalvoVikoducts.TraceLevelSwitch.TraceError, ">>>ERROR<<< " + msg);
+				Trace.WriteLineIf(ZalvoVik.ZalvoVikSettings.TraceLevelSwitch.TraceError, ">>>ERROR<<< " + msg);
 			}
 			finally
 			{
@@ -440,24 +440,24 @@ namespace Zalvario
 		SuppressMessage("Microsoft.Security", "CA2100:Review SQL queries for security vulnerabilities")]
 		internal Boolean FileSave(String tableName, String fileName, String attachmentID, byte[] dataBytes)
 		{
-			Trace.WriteLineIf(ZalvoVik.ZalvoVikoducts.TraceLevelSwitch.TraceInfo, String.Format(ZalvoVik.ZalvoVikoducts.appCulture, "FileSave: {0}, {1}, {2}",
+			Trace.WriteLineIf(ZalvoVik.ZalvoVikSettings.TraceLevelSwitch.TraceInfo, String.Format(ZalvoVik.ZalvoVikSettings.appCulture, "FileSave: {0}, {1}, {2}",
 			                                                                                       tableName, fileName, attachmentID));
 
-			Trace.WriteLineIf(ZalvoVik.ZalvoVikoducts.TraceLevelSwitch.TraceInfo, ZalvoVik.ZalvoVikoducts.dash);
+			Trace.WriteLineIf(ZalvoVik.ZalvoVikSettings.TraceLevelSwitch.TraceInfo, ZalvoVik.ZalvoVikSettings.dash);
 
 
-			Trace.WriteLineIf(ZalvoVik.ZalvoVikoducts.TraceLevelSwitch.TraceVerbose, String.Format(ZalvoVik.ZalvoVikoducts.appCulture, "Bytes: {0}", Convert.ToBase64String(dataBytes)));
+			Trace.WriteLineIf(ZalvoVik.ZalvoVikSettings.TraceLevelSwitch.TraceVerbose, String.Format(ZalvoVik.ZalvoVikSettings.appCulture, "Bytes: {0}", Convert.ToBase64String(dataBytes)));
 
 			try
 			{
 				String command = string.Empty;
 
-				if (FileExists(tableName, attachmentID.ToUpper(ZalvoVik.ZalvoVikoducts.appCulture)))
-					command = String.Format(ZalvoVik.ZalvoVikoducts.appCulture, "UPDATE {0} SET BinaryBlob=?, fileName=?, MODIFDT=? WHERE Attachment_ID=?", tableName);
+				if (FileExists(tableName, attachmentID.ToUpper(ZalvoVik.ZalvoVikSettings.appCulture)))
+					command = String.Format(ZalvoVik.ZalvoVikSettings.appCulture, "UPDATE {0} SET BinaryBlob=?, fileName=?, MODIFDT=? WHERE Attachment_ID=?", tableName);
 				else
-					command = String.Format(ZalvoVik.ZalvoVikoducts.appCulture, "INSERT INTO {0} (BinaryBlob, fileName, MODIFDT, Attachment_ID) VALUES(?, ?, ?, ?)", tableName);
+					command = String.Format(ZalvoVik.ZalvoVikSettings.appCulture, "INSERT INTO {0} (BinaryBlob, fileName, MODIFDT, Attachment_ID) VALUES(?, ?, ?, ?)", tableName);
 
-				Trace.WriteLineIf(ZalvoVik.ZalvoVikoducts.TraceLevelSwitch.TraceInfo, command);
+				Trace.WriteLineIf(ZalvoVik.ZalvoVikSettings.TraceLevelSwitch.TraceInfo, command);
 
 				using (OdbcCommand odbcCommand = new OdbcCommand(command, odbcConn))
 				{
@@ -469,26 +469,26 @@ namespace Zalvario
 					DateTime modifiedDate = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day);   // strip time for date only compare
 
 					odbcCommand.Parameters.AddWithValue("@modifiedDate", modifiedDate);
-					odbcCommand.Parameters.AddWithValue("@attachmentID", attachmentID.ToUpper(ZalvoVik.ZalvoVikoducts.appCulture));
+					odbcCommand.Parameters.AddWithValue("@attachmentID", attachmentID.ToUpper(ZalvoVik.ZalvoVikSettings.appCulture));
 
 					odbcCommand.Prepare();
 
                 Int32 rowsAffected = 0;
-				Trace.WriteLineIf(ZalvoVik.ZalvoVikoducts.TraceLevelSwitch.TraceInfo, odbcCommand.CommandText);
+				Trace.WriteLineIf(ZalvoVik.ZalvoVikSettings.TraceLevelSwitch.TraceInfo, odbcCommand.CommandText);
 
 				if ((rowsAffected = odbcCommand.ExecuteNonQuery()) > 0)
 				{
-					Trace.WriteLineIf(ZalvoVik.ZalvoVikoducts.TraceLevelSwitch.TraceInfo, "Query returned: " + rowsAffected.ToString());
+					Trace.WriteLineIf(ZalvoVik.ZalvoVikSettings.TraceLevelSwitch.TraceInfo, "Query returned: " + rowsAffected.ToString());
 					return true;
 				}
 
-				Trace.WriteLineIf(ZalvoVik.ZalvoVikoducts.TraceLevelSwitch.TraceError, ">>>ERROR<<< Execute non query returned: " + rowsAffected.ToString());
+				Trace.WriteLineIf(ZalvoVik.ZalvoVikSettings.TraceLevelSwitch.TraceError, ">>>ERROR<<< Execute non query returned: " + rowsAffected.ToString());
 				}
 			}
 			catch (Exception e)
 			{
 				string msg = "FileSave: " + e.Message;
-				Trace.WriteLineIf(ZalvoVik.ZalvoVikoducts.TraceLevelSwitch.TraceError, ">>>ERROR<<< " + msg);
+				Trace.WriteLineIf(ZalvoVik.ZalvoVikSettings.TraceLevelSwitch.TraceError, ">>>ERROR<<< " + msg);
 			}
 			return false;
 		}
@@ -496,18 +496,18 @@ namespace Zalvario
 		[SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes")]
 		internal Boolean FileExists(String tableName, String attachmentID)
 		{
-			Trace.WriteLineIf(ZalvoVik.ZalvoVikoducts.TraceLevelSwitch.TraceInfo, String.Format(ZalvoVik.ZalvoVikoducts.appCulture, "FileExists: {0}, {1}",
+			Trace.WriteLineIf(ZalvoVik.ZalvoVikSettings.TraceLevelSwitch.TraceInfo, String.Format(ZalvoVik.ZalvoVikSettings.appCulture, "FileExists: {0}, {1}",
 			                                                                                       tableName, attachmentID));
-			Trace.WriteLineIf(ZalvoVik.ZalvoVikoducts.TraceLevelSwitch.TraceInfo, ZalvoVik.ZalvoVikoducts.dash);
+			Trace.WriteLineIf(ZalvoVik.ZalvoVikSettings.TraceLevelSwitch.TraceInfo, ZalvoVik.ZalvoVikSettings.dash);
 
-			using (OdbcCommand odbcCommand = new OdbcCommand(String.Format(ZalvoVik.ZalvoVikoducts.appCulture, "SELECT 1 FROM {0} WHERE Attachment_ID=?",
+			using (OdbcCommand odbcCommand = new OdbcCommand(String.Format(ZalvoVik.ZalvoVikSettings.appCulture, "SELECT 1 FROM {0} WHERE Attachment_ID=?",
 			                                                               tableName), odbcConn))
 			{
-				odbcCommand.Parameters.AddWithValue("@attachmentID", attachmentID.ToUpper(ZalvoVik.ZalvoVikoducts.appCulture));
+				odbcCommand.Parameters.AddWithValue("@attachmentID", attachmentID.ToUpper(ZalvoVik.ZalvoVikSettings.appCulture));
 
 				try
 				{
-					Trace.WriteLineIf(ZalvoVik.ZalvoVikoducts.TraceLevelSwitch.TraceInfo, String.Format(ZalvoVik.ZalvoVikoducts.appCulture, "ODBC Command: {0}", odbcCommand.CommandText));
+					Trace.WriteLineIf(ZalvoVik.ZalvoVikSettings.TraceLevelSwitch.TraceInfo, String.Format(ZalvoVik.ZalvoVikSettings.appCulture, "ODBC Command: {0}", odbcCommand.CommandText));
 					object result = odbcCommand.ExecuteScalar();
 
 					if (result != null && (int)result == 1)
@@ -516,7 +516,7 @@ namespace Zalvario
 				catch (Exception e)
 				{
 					String msg = "FileExists: " + e.Message;
-					Trace.WriteLineIf(ZalvoVik.ZalvoVikoducts.TraceLevelSwitch.TraceError, ">>>ERROR<<< " + msg);
+					Trace.WriteLineIf(ZalvoVik.ZalvoVikSettings.TraceLevelSwitch.TraceError, ">>>ERROR<<< " + msg);
 				}
 			}
 
@@ -527,18 +527,18 @@ namespace Zalvario
 		SuppressMessage("Microsoft.Security", "CA2100:Review SQL queries for security vulnerabilities")]
 		internal Boolean FileDelete(String tableName, String attachmentID)
 		{
-			Trace.WriteLineIf(ZalvoVik.ZalvoVikoducts.TraceLevelSwitch.TraceInfo, String.Format(ZalvoVik.ZalvoVikoducts.appCulture, "FileDelete: {0}, {1}",
+			Trace.WriteLineIf(ZalvoVik.ZalvoVikSettings.TraceLevelSwitch.TraceInfo, String.Format(ZalvoVik.ZalvoVikSettings.appCulture, "FileDelete: {0}, {1}",
 			                                                                                       tableName, attachmentID));
 			Boolean ret = false;
-			using (OdbcCommand odbcCommand = new OdbcCommand(String.Format(ZalvoVik.ZalvoVikoducts.appCulture, "DELETE FROM {0} WHERE Attachment_ID=?",
+			using (OdbcCommand odbcCommand = new OdbcCommand(String.Format(ZalvoVik.ZalvoVikSettings.appCulture, "DELETE FROM {0} WHERE Attachment_ID=?",
 			                                                               tableName), odbcConn))
 			{
-				odbcCommand.Parameters.AddWithValue("@attachmentID", attachmentID.ToUpper(ZalvoVik.ZalvoVikoducts.appCulture));
+				odbcCommand.Parameters.AddWithValue("@attachmentID", attachmentID.ToUpper(ZalvoVik.ZalvoVikSettings.appCulture));
 
 				try
 				{
 					int rowsAffected = 0;     // should be 1 when deleted
-					Trace.WriteLineIf(ZalvoVik.ZalvoVikoducts.TraceLevelSwitch.TraceInfo, String.Format(ZalvoVik.ZalvoVikoducts.appCulture, "ODBC Command: {0}", odbcCommand.CommandText));
+					Trace.WriteLineIf(ZalvoVik.ZalvoVikSettings.TraceLevelSwitch.TraceInfo, String.Format(ZalvoVik.ZalvoVikSettings.appCulture, "ODBC Command: {0}", odbcCommand.CommandText));
 
 					if ((rowsAffected = odbcCommand.ExecuteNonQuery()) > 0)
 					{
@@ -546,13 +546,13 @@ namespace Zalvario
 					}
 					else
 					{
-						Trace.WriteLineIf(ZalvoVik.ZalvoVikoducts.TraceLevelSwitch.TraceError, ">>>ERROR<<< Execute non query returned: " + rowsAffected.ToString());
+						Trace.WriteLineIf(ZalvoVik.ZalvoVikSettings.TraceLevelSwitch.TraceError, ">>>ERROR<<< Execute non query returned: " + rowsAffected.ToString());
 					}
 				}
 				catch (Exception e)
 				{
 					String msg = "FileDelete: " + e.Message;
-					Trace.WriteLineIf(ZalvoVik.ZalvoVikoducts.TraceLevelSwitch.TraceError, ">>>ERROR<<< " + msg);
+					Trace.WriteLineIf(ZalvoVik.ZalvoVikSettings.TraceLevelSwitch.TraceError, ">>>ERROR<<< " + msg);
 				}
 			}
 			return ret;
@@ -565,7 +565,7 @@ namespace Zalvario
 
 			System.Drawing.Imaging.ImageFormat imgType;
 
-			string fileExt = Path.GetExtension(fileName).ToLower(ZalvoVik.ZalvoVikoducts.appCulture);
+			string fileExt = Path.GetExtension(fileName).ToLower(ZalvoVik.ZalvoVikSettings.appCulture);
 
 			switch (fileExt)
 			{
@@ -595,7 +595,7 @@ namespace Zalvario
 			}
 			catch (Exception e)
 			{
-				Trace.WriteLineIf(ZalvoVik.ZalvoVikoducts.TraceLevelSwitch.TraceError, "<<<ERROR>> Problem saving image: " + e.Message);
+				Trace.WriteLineIf(ZalvoVik.ZalvoVikSettings.TraceLevelSwitch.TraceError, "<<<ERROR>> Problem saving image: " + e.Message);
 			}
 			return mStream.ToArray();
 		}
@@ -619,8 +619,8 @@ namespace Zalvario
 		[SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes")]
 		internal static Image ImageFromByteData(byte[] BitmapData)
 		{
-			Trace.WriteLineIf(ZalvoVik.ZalvoVikoducts.TraceLevelSwitch.TraceInfo, "ImageFromByteData");
-			Trace.WriteLineIf(ZalvoVik.ZalvoVikoducts.TraceLevelSwitch.TraceVerbose, String.Format(ZalvoVik.ZalvoVikoducts.appCulture, "BinaryBlob: {0}", Convert.ToBase64String(BitmapData)));
+			Trace.WriteLineIf(ZalvoVik.ZalvoVikSettings.TraceLevelSwitch.TraceInfo, "ImageFromByteData");
+			Trace.WriteLineIf(ZalvoVik.ZalvoVikSettings.TraceLevelSwitch.TraceVerbose, String.Format(ZalvoVik.ZalvoVikSettings.appCulture, "BinaryBlob: {0}", Convert.ToBase64String(BitmapData)));
 
 			Image bmpStream = null;
 			Graphics GraphicsObject = null;
@@ -647,9 +647,9 @@ namespace Zalvario
 			{
 				string msg = e.Message;
 
-				Trace.WriteLineIf(ZalvoVik.ZalvoVikoducts.TraceLevelSwitch.TraceError, string.Format(ZalvoVik.ZalvoVikoducts.appCulture,
+				Trace.WriteLineIf(ZalvoVik.ZalvoVikSettings.TraceLevelSwitch.TraceError, string.Format(ZalvoVik.ZalvoVikSettings.appCulture,
 				                                                                                ">>>ERROR<<< ReadImageOpenUsingAttachmentID ({0}): {1}", e.GetType(), msg));
-				Trace.WriteLineIf(ZalvoVik.ZalvoVikoducts.TraceLevelSwitch.TraceError, e.StackTrace);
+				Trace.WriteLineIf(ZalvoVik.ZalvoVikSettings.TraceLevelSwitch.TraceError, e.StackTrace);
 
 				if (bmpStream != null)
 					bmpStream.Dispose();
@@ -666,8 +666,8 @@ namespace Zalvario
 		[SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes")]
 		internal static String XMLStringFromByteData(byte[] XMLStringData)
 		{
-			Trace.WriteLineIf(ZalvoVik.ZalvoVikoducts.TraceLevelSwitch.TraceInfo, "XMLStringFromByteData");
-			Trace.WriteLineIf(ZalvoVik.ZalvoVikoducts.TraceLevelSwitch.TraceVerbose, String.Format(ZalvoVik.ZalvoVikoducts.appCulture, "BinaryBlob: {0}", Convert.ToBase64String(XMLStringData)));
+			Trace.WriteLineIf(ZalvoVik.ZalvoVikSettings.TraceLevelSwitch.TraceInfo, "XMLStringFromByteData");
+			Trace.WriteLineIf(ZalvoVik.ZalvoVikSettings.TraceLevelSwitch.TraceVerbose, String.Format(ZalvoVik.ZalvoVikSettings.appCulture, "BinaryBlob: {0}", Convert.ToBase64String(XMLStringData)));
 
 			XmlDocument doc = new XmlDocument();
 			doc.XmlResolver = null;
@@ -684,7 +684,7 @@ namespace Zalvario
 			catch (Exception e)
 			{
 				string msg = "XMLStringFromByteData: " + e.Message;
-				Trace.WriteLineIf(ZalvoVik.ZalvoVikoducts.TraceLevelSwitch.TraceError, ">>>ERROR<<< " + msg);
+				Trace.WriteLineIf(ZalvoVik.ZalvoVikSettings.TraceLevelSwitch.TraceError, ">>>ERROR<<< " + msg);
 				return String.Empty;
 			}
 		}

@@ -126,7 +126,7 @@ namespace ZalvoVik
                         // Type
                         if (colNode.Attributes["type"] != null)
                         {
-                            string colType = colNode.Attributes["type"].Value.ToLower(ZalvoVikoducts.appCulture);
+                            string colType = colNode.Attributes["type"].Value.ToLower(ZalvoVikSettings.appCulture);
                             switch (colType)
                             {
                                 case "string":
@@ -141,7 +141,7 @@ namespace ZalvoVik
                                         error = "Cannot convert to integer for " + colNode.Attributes["name"].Value + ": " + colNode.InnerText;
                                         return; // stop
                                     }
-                                    RequestColumn reqColInt = new RequestColumn() { name = colNode.Attributes["name"].Value, type = "integer", value = iTemp.ToString(ZalvoVikoducts.appCulture), primaryKey = bPrimaryKey, required = bRequired };
+                                    RequestColumn reqColInt = new RequestColumn() { name = colNode.Attributes["name"].Value, type = "integer", value = iTemp.ToString(ZalvoVikSettings.appCulture), primaryKey = bPrimaryKey, required = bRequired };
                                     rqData.column.Add(reqColInt);
                                     break;
                                 case "boolean":
@@ -152,7 +152,7 @@ namespace ZalvoVik
                                         error = "Cannot convert to boolean for " + colNode.Attributes["name"].Value + ": " + colNode.InnerText;
                                         return; // stop
                                     }
-                                    RequestColumn reqColBoolean = new RequestColumn() { name = colNode.Attributes["name"].Value, value = booltmp.ToString(ZalvoVikoducts.appCulture), type = "boolean", primaryKey = bPrimaryKey, required = bRequired };
+                                    RequestColumn reqColBoolean = new RequestColumn() { name = colNode.Attributes["name"].Value, value = booltmp.ToString(ZalvoVikSettings.appCulture), type = "boolean", primaryKey = bPrimaryKey, required = bRequired };
                                     rqData.column.Add(reqColBoolean);
                                     break;
                                 case "short":
@@ -163,29 +163,29 @@ namespace ZalvoVik
                                         error = "Cannot convert to short for " + colNode.Attributes["name"].Value + ": " + colNode.InnerText;
                                         return; // stop
                                     }
-                                    RequestColumn reqColShort = new RequestColumn() { name = colNode.Attributes["name"].Value, value = shortTemp.ToString(ZalvoVikoducts.appCulture), type = "short", primaryKey = bPrimaryKey, required = bRequired };
+                                    RequestColumn reqColShort = new RequestColumn() { name = colNode.Attributes["name"].Value, value = shortTemp.ToString(ZalvoVikSettings.appCulture), type = "short", primaryKey = bPrimaryKey, required = bRequired };
                                     rqData.column.Add(reqColShort);
                                     break;
                                 case "float":
                                     float floatTmp = 0;
-                                    if (!float.TryParse(colNode.InnerText, NumberStyles.Float | NumberStyles.AllowThousands, ZalvoVikoducts.appCulture, out floatTmp))
+                                    if (!float.TryParse(colNode.InnerText, NumberStyles.Float | NumberStyles.AllowThousands, ZalvoVikSettings.appCulture, out floatTmp))
                                     {
                                         eCode = (int)errorCode.requestdata_parametererror;
                                         error = "Cannot convert to float for " + colNode.Attributes["name"].Value + ": " + colNode.InnerText;
                                         return; // stop
                                     }
-                                    RequestColumn reqColFloat = new RequestColumn() { name = colNode.Attributes["name"].Value, value = floatTmp.ToString(ZalvoVikoducts.appCulture), type = "float", primaryKey = bPrimaryKey, required = bRequired };
+                                    RequestColumn reqColFloat = new RequestColumn() { name = colNode.Attributes["name"].Value, value = floatTmp.ToString(ZalvoVikSettings.appCulture), type = "float", primaryKey = bPrimaryKey, required = bRequired };
                                     rqData.column.Add(reqColFloat);
                                     break;
                                 case "datetime":
                                     DateTime dateTemp = new DateTime(1900, 1, 1, 0, 0, 0);
-                                    if (!DateTime.TryParse(colNode.InnerText, ZalvoVikoducts.appCulture, DateTimeStyles.None, out dateTemp))
+                                    if (!DateTime.TryParse(colNode.InnerText, ZalvoVikSettings.appCulture, DateTimeStyles.None, out dateTemp))
                                     {
                                         eCode = (int)errorCode.requestdata_parametererror;
                                         error = "Cannot convert to datetime for " + colNode.Attributes["name"].Value + ": " + colNode.InnerText;
                                         return; // stop
                                     }
-                                    RequestColumn reqColdate = new RequestColumn() { name = colNode.Attributes["name"].Value, value = dateTemp.ToString("s", ZalvoVikoducts.appCulture), type = "datetime", primaryKey = bPrimaryKey, required = bRequired };
+                                    RequestColumn reqColdate = new RequestColumn() { name = colNode.Attributes["name"].Value, value = dateTemp.ToString("s", ZalvoVikSettings.appCulture), type = "datetime", primaryKey = bPrimaryKey, required = bRequired };
                                     rqData.column.Add(reqColdate);
                                     break;
                                 default:

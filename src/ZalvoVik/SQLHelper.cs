@@ -140,7 +140,7 @@ namespace ZalvoVik
             int iret = 0;
             string supdatesql = string.Empty;
             SqlConnection theSQLConn = new SqlConnection(p_sqlconnstring);
-            supdatesql = string.Format(ZalvoVikoducts.appCulture, "UPDATE {0} SET {1} WHERE {2}",
+            supdatesql = string.Format(ZalvoVikSettings.appCulture, "UPDATE {0} SET {1} WHERE {2}",
                          tableName, setValues, whereClause);
             SqlCommand theSQLCommand = new SqlCommand(supdatesql, theSQLConn);
             theSQLCommand.CommandType = CommandType.Text;

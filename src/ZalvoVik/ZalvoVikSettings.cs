@@ -7,7 +7,7 @@ namespace ZalvoVik
     /// <summary>
     /// Settings shared by the request parsers, the SQL helper and the GP helper.
     /// </summary>
-    internal static class ZalvoVikoducts
+    internal static class ZalvoVikSettings
     {
         // what is formatted goes into SQL text and request values
         internal static readonly CultureInfo appCulture = CultureInfo.InvariantCulture;
