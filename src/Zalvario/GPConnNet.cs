@@ -45,10 +45,10 @@ namespace Zalvario
 			String registryKey = @"SOFTWARE\Microsoft\Business Solutions\Great Plains";
 
 
-			RegistryKey hkcu = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+			RegistryKey loc64 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
 
 			// Get the latest version from the 64-bit registry view
-			RegistryKey k = hkcu.OpenSubKey(registryKey);
+			RegistryKey k = loc64.OpenSubKey(registryKey);
 
 			if (k != null)
 			{
@@ -85,12 +85,12 @@ namespace Zalvario
 
 		internal static int GetGPVersion(RegistryKey installKey)
 		{
-			int gpVersk = 0;
+			int gpVersion = 0;
 
 			// Get all sub keys
-			String[] windowsUpdateKeys = installKey.GetSubKeyNames();
+			String[] versionKeys = installKey.GetSubKeyNames();
 
-			foreach (String s in windowsUpdateKeys)
+			foreach (String s in versionKeys)
 			{
 				// see if it is a version
 				if (s.StartsWith("v", ZalvoVik.ZalvoVikSettings.appStringComparisonIgnoreCase))
@@ -98,11 +98,11 @@ namespace Zalvario
 					String stripped = s.Substring(1, 2);
 					int strippedint = 0;
 
-					if (Int32.TryParse(stripped, out strippedint) && strippedint > gpVersk)
-						gpVersk = strippedint;
+					if (Int32.TryParse(stripped, out strippedint) && strippedint > gpVersion)
+						gpVersion = strippedint;
 				}
 			}
-			return gpVersk;
+			return gpVersion;
 		}
 
 		internal GPConnNet(int version)
@@ -396,7 +396,7 @@ namespace Zalvario
 				{
 					object[] vals = new object[5];        // expect 3 values returned
 
-					int numRecords = reader.Read() ? reader.GetValues(vals) : 0;
+					int numValues = reader.Read() ? reader.GetValues(vals) : 0;
 
 					if (reader.Read())
 					{
@@ -404,7 +404,7 @@ namespace Zalvario
 						return false;
 					}
 
-					if (numRecords >= 3)
+					if (numValues >= 3)
 					{
 						iBytes = (byte[])vals[0];
                             Trace.WriteLineIf(ZalvoVik.ZalvoVikSettings.TraceLevelSwitch.TraceVerbose, String.Format(ZalvoVik.ZalvoVikSettings.appCulture, "BinaryBlob: {0}", Convert.ToBase64String(iBytes)));
