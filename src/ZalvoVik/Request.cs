@@ -5,7 +5,6 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Xml;
-using ZalvoVik;
 
 namespace ZalvoVik
 {

@@ -3,7 +3,6 @@ using System;
 using System.Linq;
 using System.Text;
 using System.Xml;
-using ZalvoVik;
 
 namespace ZalvoVik
 {
